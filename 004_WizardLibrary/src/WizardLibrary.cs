@@ -237,7 +237,7 @@ namespace WizardLibrary {
 		/// <remarks>
 		/// THIS METHOD IS CALLED BY VISUAL STUDIO.  DO NOT RENAME!
 		/// </remarks>
-		public void Execute(Object Application, int hwndOwner, ref object[] ContextParams, ref object[] CustomParams, ref wizardResult retval)
+		public void Execute(Object Application, IntPtr hwndOwner, ref object[] ContextParams, ref object[] CustomParams, ref wizardResult retval)
 		{
 			// If the user cancels the save prompt, the wizard returns Cancel before reading any
 			// context parameters.
@@ -460,7 +460,7 @@ namespace WizardLibrary {
 
 			if (currentIndex == 0) {
 				// go back out of the wizard
-				wizardResult = wizardResult.wizardResultBack;
+				wizardResult = wizardResult.wizardResultBackOut;
 				Close();
 			} else {
 				currentPage = (IWizardPage) _wizardPages[currentIndex - 1];
@@ -497,13 +497,13 @@ namespace WizardLibrary {
 
 		// A class to wrap the numeric window handle with
 		private class WinWrapper : System.Windows.Forms.IWin32Window {
-			private int _handle;
-			public WinWrapper(int handle) {_handle = handle;}
+			private IntPtr _handle;
+			public WinWrapper(IntPtr handle) {_handle = handle;}
 			/// <summary>
 			/// The raw window handle from Visual Studio is wrapped so ShowDialog can use it as the
 			/// owner.
 			/// </summary>
-			public IntPtr Handle {get {return new IntPtr(_handle);}}
+			public IntPtr Handle {get {return _handle;}}
 		}
 	}
 }

@@ -1,0 +1,55 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace HelpIntegrationWizard.Tests
+{
+	/// <summary>
+	/// Scratch folders, merge modules built from the .idt data, and programs run as a post-build step runs them.
+	/// </summary>
+	static class TestFiles
+	{
+		public static readonly string BinDir = Path.GetDirectoryName(typeof(TestFiles).Assembly.Location);
+
+		public static string NewDir()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "hiw-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+
+		/// <summary>Builds an .msi or .msm at path from the named tables in tests/data.</summary>
+		public static void BuildDatabase(string path, params string[] tables)
+		{
+			string args = "\"" + path + "\"";
+			foreach (string table in tables)
+				args += " -i \"" + Path.Combine(BinDir, "data", table + ".idt") + "\"";
+			Run("msibuild", args);
+		}
+
+		/// <summary>Exports one table and gives its rows, tab-separated, without the three header lines.</summary>
+		public static string[] Rows(string database, string table)
+		{
+			string[] lines = Run("msiinfo", "export \"" + database + "\" " + table).Split(new[] {'\n'}, StringSplitOptions.RemoveEmptyEntries);
+			string[] rows = new string[Math.Max(0, lines.Length - 3)];
+			for (int i = 3; i < lines.Length; i++)
+				rows[i - 3] = lines[i].TrimEnd('\r');
+			return rows;
+		}
+
+		public static string Run(string program, string args)
+		{
+			ProcessStartInfo start = new ProcessStartInfo(program, args);
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			start.RedirectStandardError = true;
+			using (Process p = Process.Start(start))
+			{
+				p.StandardError.ReadToEndAsync();
+				string output = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				return output;
+			}
+		}
+	}
+}
