@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using OpenMcdf;
 
 namespace HelpIntegrationWizard.Tests
 {
@@ -16,6 +18,32 @@ namespace HelpIntegrationWizard.Tests
 			string dir = Path.Combine(Path.GetTempPath(), "hiw-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			return dir;
+		}
+
+		/// <summary>
+		/// Writes a compound-file .HxS: the HxT (when given) at the root, html/ with a page per
+		/// title, and a "$" entry.
+		/// </summary>
+		public static string MakeHxS(string dir, string name, string hxt, params string[] pageTitles)
+		{
+			string path = Path.Combine(dir, name + ".HxS");
+			using (RootStorage root = RootStorage.Create(path, OpenMcdf.Version.V3, StorageModeFlags.None))
+			{
+				if (hxt != null)
+					Write(root.CreateStream(name + ".HxT"), "<?xml version=\"1.0\"?>\n<!DOCTYPE HelpTOC SYSTEM \"ms-help://hx/resources/HelpTOC.DTD\">\n" + hxt);
+				Storage html = root.CreateStorage("html");
+				for (int i = 0; i < pageTitles.Length; i++)
+					Write(html.CreateStream("page" + i + ".htm"), "<html><head><title>" + pageTitles[i] + "</title></head><body>" + new string('x', 500) + "</body></html>");
+				Write(root.CreateStream("$OBJINST"), "internal");
+			}
+			return path;
+		}
+
+		static void Write(Stream stream, string text)
+		{
+			byte[] bytes = Encoding.ASCII.GetBytes(text);
+			stream.Write(bytes, 0, bytes.Length);
+			stream.Dispose();
 		}
 
 		/// <summary>Builds an .msi or .msm at path from the named tables in tests/data.</summary>
