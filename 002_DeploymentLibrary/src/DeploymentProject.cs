@@ -108,9 +108,9 @@ namespace DeploymentLibrary
 				vFile = (IVsdFile)Marshal.GetObjectForIUnknown(pUnk);
 				vFile.SourcePath = file;
 				vFile.Folder = targetFolder;
-				// TargetName is the text after the last backslash, so "C:\docs\a.hxs" installs as
-				// "a.hxs". A path without a backslash is kept whole.
-				vFile.TargetName = file.Substring(file.LastIndexOf("\\") + 1);
+				// TargetName is the text after the last backslash or slash, so "C:\docs\a.hxs"
+				// installs as "a.hxs". A path without either is kept whole.
+				vFile.TargetName = file.Substring(file.LastIndexOfAny(new char[] {'\\', '/'}) + 1);
 				vFileItems.Add(vFile);
 			}
 		}

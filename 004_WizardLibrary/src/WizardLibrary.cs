@@ -389,8 +389,8 @@ namespace WizardLibrary {
 		{
 			if ((newSolutionName != "") && exclusiveProject) {
 				// The solution goes in the parent folder of the project, so "C:\a\b\Proj" gives
-				// "C:\a\b". A location with no backslash makes Substring throw.
-				int x = newProjectLocation.LastIndexOf("\\");
+				// "C:\a\b". A location with no backslash or slash makes Substring throw.
+				int x = newProjectLocation.LastIndexOfAny(new char[] {'\\', '/'});
 				string solnPath = newProjectLocation.Substring(0, x);
 				application.Solution.Create(solnPath, newSolutionName);
 

@@ -246,9 +246,9 @@ namespace DeploymentLibrary
 				VsdFileClass f = new VsdFileClass();
 				f.SourcePath = file;
 				f.Folder = destFolder;
-				// The target name is the part of the path after the last backslash, e.g.
+				// The target name is the part of the path after the last backslash or slash, e.g.
 				// "C:\Help\a.HxS" gives "a.HxS".
-				f.TargetName = (file.Substring(file.LastIndexOf(@"\") + 1));
+				f.TargetName = (file.Substring(file.LastIndexOfAny(new char[] {'\\', '/'}) + 1));
 
 				shellCollection.Add(f);
 			}
