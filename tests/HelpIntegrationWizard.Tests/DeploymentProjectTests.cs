@@ -11,24 +11,6 @@ namespace HelpIntegrationWizard.Tests
 {
 	public class DeploymentProjectTests
 	{
-		/// <summary>A wizard with no pages, as Visual Studio's Execute leaves it for a new project.</summary>
-		class NoPagesWizard : WizardLibrary.WizardLibrary
-		{
-			public override void Execute(DTE application) {}
-		}
-
-		internal static WizardLibrary.WizardLibrary NewWizard(DTE dte, string dir, string name, string projectType)
-		{
-			WizardLibrary.WizardLibrary wizard = new NoPagesWizard();
-			wizard.application = dte;
-			wizard.visualStudioInstallDirectory = "C:\\VS\\Common7\\IDE\\";
-			wizard.newProjectName = name;
-			wizard.newProjectLocation = Path.Combine(dir, name);
-			wizard.newSolutionName = "";
-			wizard.customData["ProjectType"] = projectType;
-			return wizard;
-		}
-
 		static void WriteTarget(Project project, string target)
 		{
 			string dir = Path.Combine(Path.GetDirectoryName(project.FullName), "CollectionFiles");
@@ -49,7 +31,7 @@ namespace HelpIntegrationWizard.Tests
 		{
 			DTE dte = (DTE)new DteStandIn().Proxy;
 			string dir = TestFiles.NewDir();
-			WizardLibrary.WizardLibrary wizard = NewWizard(dte, dir, "Help", "MergeModule");
+			WizardLibrary.WizardLibrary wizard = TestFiles.NewWizard(dte, dir, "Help", "MergeModule");
 			wizard.customData["SourceFiles"] = new ArrayList {Path.Combine(dir, "Docs.HxS"), "C:\\Docs\\Coll.HxC"};
 
 			DeploymentProject module = new DeploymentProject(wizard);
@@ -67,7 +49,7 @@ namespace HelpIntegrationWizard.Tests
 			Assert.True(File.Exists(merge.SourcePath));
 			Assert.Equal("\"$(ProjectDir)\\CollectionFiles\\FixRegTables.exe\" \"$(BuiltOuputPath)\" \"$(ProjectDir)\\\"", ((IVsdModulePlugIn)((IVsdDeployable)module.Project.Object).PlugIns.Item("Module")).PostBuildEvent);
 
-			DeploymentProject setup = new DeploymentProject(NewWizard(dte, dir, "Setup", "Installer"));
+			DeploymentProject setup = new DeploymentProject(TestFiles.NewWizard(dte, dir, "Setup", "Installer"));
 			module.AddProjectOutputGroups(setup.Project);
 			IVsdProjectOutputGroup output = (IVsdProjectOutputGroup)Items(setup.Project, "ProjectOutput")[0];
 			Assert.Equal("TARGETDIR", output.Folder.Property);
@@ -82,7 +64,7 @@ namespace HelpIntegrationWizard.Tests
 		public void AnUnknownTargetIsInvalid()
 		{
 			DTE dte = (DTE)new DteStandIn().Proxy;
-			DeploymentProject module = new DeploymentProject(NewWizard(dte, TestFiles.NewDir(), "Help", "MergeModule"));
+			DeploymentProject module = new DeploymentProject(TestFiles.NewWizard(dte, TestFiles.NewDir(), "Help", "MergeModule"));
 			WriteTarget(module.Project, "Nowhere");
 
 			Assert.Equal("Invalid target", Assert.Throws<Exception>(() => module.AddRegistrationMergeModules()).Message);
@@ -93,8 +75,8 @@ namespace HelpIntegrationWizard.Tests
 		{
 			DTE dte = (DTE)new DteStandIn().Proxy;
 			string dir = TestFiles.NewDir();
-			new DeploymentProject(NewWizard(dte, dir, "Old", "Installer"));
-			WizardLibrary.WizardLibrary wizard = NewWizard(dte, dir, "Help", "MergeModule");
+			new DeploymentProject(TestFiles.NewWizard(dte, dir, "Old", "Installer"));
+			WizardLibrary.WizardLibrary wizard = TestFiles.NewWizard(dte, dir, "Help", "MergeModule");
 			wizard.exclusiveProject = true;
 			wizard.newSolutionName = "HelpSolution";
 
@@ -112,7 +94,7 @@ namespace HelpIntegrationWizard.Tests
 			string file = Path.Combine(TestFiles.NewDir(), "Readme.txt");
 			File.WriteAllText(file, "TOKEN TOKENS token xTOKEN TOKEN.\na //BEGIN x //END b //BEGIN y\n//END c");
 			ProjectItem item = (ProjectItem)new TextFileStandIn(file).Proxy;
-			WizardLibrary.WizardLibrary wizard = NewWizard((DTE)new DteStandIn().Proxy, TestFiles.NewDir(), "Help", "MergeModule");
+			WizardLibrary.WizardLibrary wizard = TestFiles.NewWizard((DTE)new DteStandIn().Proxy, TestFiles.NewDir(), "Help", "MergeModule");
 
 			wizard.MakeReplacements(item, "TOKEN", "Help");
 			wizard.DeleteBetweenTokens(item, "//BEGIN", "//END");

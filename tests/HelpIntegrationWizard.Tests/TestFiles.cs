@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using EnvDTE;
 using OpenMcdf;
 
 namespace HelpIntegrationWizard.Tests
@@ -12,6 +13,24 @@ namespace HelpIntegrationWizard.Tests
 	static class TestFiles
 	{
 		public static readonly string BinDir = Path.GetDirectoryName(typeof(TestFiles).Assembly.Location);
+
+		/// <summary>A wizard with no pages, as Visual Studio's Execute leaves it for a new project.</summary>
+		class NoPagesWizard : WizardLibrary.WizardLibrary
+		{
+			public override void Execute(DTE application) {}
+		}
+
+		public static WizardLibrary.WizardLibrary NewWizard(DTE dte, string dir, string name, string projectType)
+		{
+			WizardLibrary.WizardLibrary wizard = new NoPagesWizard();
+			wizard.application = dte;
+			wizard.visualStudioInstallDirectory = "C:\\VS\\Common7\\IDE\\";
+			wizard.newProjectName = name;
+			wizard.newProjectLocation = Path.Combine(dir, name);
+			wizard.newSolutionName = "";
+			wizard.customData["ProjectType"] = projectType;
+			return wizard;
+		}
 
 		public static string NewDir()
 		{
@@ -71,7 +90,7 @@ namespace HelpIntegrationWizard.Tests
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;
 			start.RedirectStandardError = true;
-			using (Process p = Process.Start(start))
+			using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(start))
 			{
 				p.StandardError.ReadToEndAsync();
 				string output = p.StandardOutput.ReadToEnd();
