@@ -37,14 +37,6 @@ namespace DeploymentLibrary.Earlier.Tests
 			return path;
 		}
 
-		static ArrayList Items(Project project, string plugIn)
-		{
-			ArrayList items = new ArrayList();
-			foreach (object item in ((IVsdMergeModulePlugIn)((IVsdDeployable)project.Object).PlugIns.Item(plugIn)).Items)
-				items.Add(item);
-			return items;
-		}
-
 		[Fact]
 		public void AWizardMergeModuleIsFilledAndMakesTheSetupThatHoldsItAWizardProject()
 		{
@@ -55,8 +47,8 @@ namespace DeploymentLibrary.Earlier.Tests
 			module.AddRegistrationMergeModules();
 			string msm = BuiltOutput(module.Project, "File", "Component", "ModuleIgnoreTable");
 
-			Assert.Equal("Module Retargetable Folder", ((IVsdFile)Items(module.Project, "File")[0]).Folder.Name);
-			Assert.Equal(new[] {"MSHelp2_RegTables__RTL_---_---.msm"}, Array.ConvertAll(Items(module.Project, "MergeModule").ToArray(), m => ((IVsdModule)m).Name));
+			Assert.Equal("Module Retargetable Folder", ((IVsdFile)TestFiles.Items(module.Project, "File")[0]).Folder.Name);
+			Assert.Equal(new[] {"MSHelp2_RegTables__RTL_---_---.msm"}, Array.ConvertAll(TestFiles.Items(module.Project, "MergeModule").ToArray(), m => ((IVsdModule)m).Name));
 			Assert.True(DeploymentProject.IsWizardProject(module.Project));
 
 			new OutputFile(module.Project).Update();
@@ -77,11 +69,11 @@ namespace DeploymentLibrary.Earlier.Tests
 			helpModule.SourcePath = msm;
 			((IVsdMergeModulePlugIn)((IVsdDeployable)setup.Project.Object).PlugIns.Item("MergeModule")).Items.Add(helpModule);
 
-			Assert.Equal("Application Folder", ((IVsdFile)Items(setup.Project, "File")[0]).Folder.Name);
+			Assert.Equal("Application Folder", ((IVsdFile)TestFiles.Items(setup.Project, "File")[0]).Folder.Name);
 			Assert.True(DeploymentProject.IsWizardProject(setup.Project));
 			DeploymentProject.AddMissingMergeModules(setup.Project);
 			DeploymentProject.AddMissingMergeModules(setup.Project);
-			Assert.Equal(new[] {"Help.msm", "MSHelp2_RegTables__RTL_---_---.msm"}, Array.ConvertAll(Items(setup.Project, "MergeModule").ToArray(), m => ((IVsdModule)m).Name));
+			Assert.Equal(new[] {"Help.msm", "MSHelp2_RegTables__RTL_---_---.msm"}, Array.ConvertAll(TestFiles.Items(setup.Project, "MergeModule").ToArray(), m => ((IVsdModule)m).Name));
 		}
 
 		[Fact]
@@ -94,7 +86,7 @@ namespace DeploymentLibrary.Earlier.Tests
 
 			new OutputFile(setup.Project).Update();
 
-			Assert.Equal(2, Items(setup.Project, "MergeModule").Count);
+			Assert.Equal(2, TestFiles.Items(setup.Project, "MergeModule").Count);
 			Assert.Contains("C_Docs_HxS\t{AAAAAAAA-0000-0000-0000-000000000001}\tTARGETDIR\t0\t\tF_Docs_HxS", TestFiles.Rows(msi, "Component"));
 			Assert.Equal(new[] {"My_Help\tMy.Help\tF_Coll_HxC\tMy help"}, TestFiles.Rows(msi, "HelpNamespace"));
 		}

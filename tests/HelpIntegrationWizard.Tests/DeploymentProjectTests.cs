@@ -18,14 +18,6 @@ namespace HelpIntegrationWizard.Tests
 			File.WriteAllText(Path.Combine(dir, "IntegrationWizard.xml"), "<IntegrationWizard><Target>" + target + "</Target></IntegrationWizard>");
 		}
 
-		static ArrayList Items(Project project, string plugIn)
-		{
-			ArrayList items = new ArrayList();
-			foreach (object item in ((IVsdFilePlugIn)((IVsdDeployable)project.Object).PlugIns.Item(plugIn)).Items)
-				items.Add(item);
-			return items;
-		}
-
 		[Fact]
 		public void AMergeModuleProjectGetsItsFilesModulesPostBuildCommandAndGoesIntoASetup()
 		{
@@ -41,17 +33,17 @@ namespace HelpIntegrationWizard.Tests
 			module.AddPostBuildCommand(wizard);
 
 			Assert.Equal("Help", module.Project.Name);
-			ArrayList files = Items(module.Project, "File");
+			ArrayList files = TestFiles.Items(module.Project, "File");
 			Assert.Equal("Docs.HxS Coll.HxC", ((IVsdFile)files[0]).TargetName + " " + ((IVsdFile)files[1]).TargetName);
 			Assert.Equal("Module Retargetable Folder", ((IVsdFile)files[0]).Folder.Name);
-			IVsdModule merge = (IVsdModule)Items(module.Project, "MergeModule")[0];
+			IVsdModule merge = (IVsdModule)TestFiles.Items(module.Project, "MergeModule")[0];
 			Assert.Equal("MSHelp2_RegTables__RTL_---_---.msm", merge.Name);
 			Assert.True(File.Exists(merge.SourcePath));
 			Assert.Equal("\"$(ProjectDir)\\CollectionFiles\\FixRegTables.exe\" \"$(BuiltOuputPath)\" \"$(ProjectDir)\\\"", ((IVsdModulePlugIn)((IVsdDeployable)module.Project.Object).PlugIns.Item("Module")).PostBuildEvent);
 
 			DeploymentProject setup = new DeploymentProject(TestFiles.NewWizard(dte, dir, "Setup", "Installer"));
 			module.AddProjectOutputGroups(setup.Project);
-			IVsdProjectOutputGroup output = (IVsdProjectOutputGroup)Items(setup.Project, "ProjectOutput")[0];
+			IVsdProjectOutputGroup output = (IVsdProjectOutputGroup)TestFiles.Items(setup.Project, "ProjectOutput")[0];
 			Assert.Equal("TARGETDIR", output.Folder.Property);
 			Assert.Equal(module.Project.UniqueName, output.OutputProject);
 			Assert.Equal("Built", output.OutputGroup);

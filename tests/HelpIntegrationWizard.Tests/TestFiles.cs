@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using DeployPluginsLib;
 using EnvDTE;
 using OpenMcdf;
 
@@ -30,6 +32,15 @@ namespace HelpIntegrationWizard.Tests
 			wizard.newSolutionName = "";
 			wizard.customData["ProjectType"] = projectType;
 			return wizard;
+		}
+
+		/// <summary>The items of one plug-in of a deployment project: "File", "MergeModule", ...</summary>
+		public static ArrayList Items(Project project, string plugIn)
+		{
+			ArrayList items = new ArrayList();
+			foreach (object item in ((IVsdFilePlugIn)((IVsdDeployable)project.Object).PlugIns.Item(plugIn)).Items)
+				items.Add(item);
+			return items;
 		}
 
 		public static string NewDir()
