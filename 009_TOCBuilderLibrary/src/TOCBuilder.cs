@@ -45,8 +45,8 @@ namespace TOCBuilderLibrary
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.TreeView tocTreeView;
 		private System.Windows.Forms.ImageList nodeImageList;
-		private System.Windows.Forms.Label titleLabel;
-		private System.Windows.Forms.TextBox titleTextBox;
+		private System.Windows.Forms.Label nodeTitleLabel;
+		private System.Windows.Forms.TextBox nodeTitleTextBox;
 		private System.Windows.Forms.Button addNodeButton;
 		private System.Windows.Forms.Button cutButton;
 		private System.Windows.Forms.Button pasteButton;
@@ -95,8 +95,8 @@ namespace TOCBuilderLibrary
 			this.components = new System.ComponentModel.Container();
 			this.tocTreeView = new System.Windows.Forms.TreeView();
 			this.nodeImageList = new System.Windows.Forms.ImageList(this.components);
-			this.titleLabel = new System.Windows.Forms.Label();
-			this.titleTextBox = new System.Windows.Forms.TextBox();
+			this.nodeTitleLabel = new System.Windows.Forms.Label();
+			this.nodeTitleTextBox = new System.Windows.Forms.TextBox();
 			this.addNodeButton = new System.Windows.Forms.Button();
 			this.cutButton = new System.Windows.Forms.Button();
 			this.pasteButton = new System.Windows.Forms.Button();
@@ -125,20 +125,20 @@ namespace TOCBuilderLibrary
 			this.nodeImageList.ColorDepth = System.Windows.Forms.ColorDepth.Depth32Bit;
 			this.nodeImageList.ImageSize = new System.Drawing.Size(16, 16);
 			// 
-			// titleLabel
+			// nodeTitleLabel
 			// 
-			this.titleLabel.Location = new System.Drawing.Point(336, 8);
-			this.titleLabel.Name = "titleLabel";
-			this.titleLabel.Size = new System.Drawing.Size(144, 16);
-			this.titleLabel.TabIndex = 1;
-			this.titleLabel.Text = "New node &title:";
+			this.nodeTitleLabel.Location = new System.Drawing.Point(336, 8);
+			this.nodeTitleLabel.Name = "nodeTitleLabel";
+			this.nodeTitleLabel.Size = new System.Drawing.Size(144, 16);
+			this.nodeTitleLabel.TabIndex = 1;
+			this.nodeTitleLabel.Text = "New node &title:";
 			// 
-			// titleTextBox
+			// nodeTitleTextBox
 			// 
-			this.titleTextBox.Location = new System.Drawing.Point(336, 24);
-			this.titleTextBox.Name = "titleTextBox";
-			this.titleTextBox.Size = new System.Drawing.Size(144, 21);
-			this.titleTextBox.TabIndex = 2;
+			this.nodeTitleTextBox.Location = new System.Drawing.Point(336, 24);
+			this.nodeTitleTextBox.Name = "nodeTitleTextBox";
+			this.nodeTitleTextBox.Size = new System.Drawing.Size(144, 21);
+			this.nodeTitleTextBox.TabIndex = 2;
 			// 
 			// addNodeButton
 			// 
@@ -191,8 +191,8 @@ namespace TOCBuilderLibrary
 																		  this.pasteButton,
 																		  this.cutButton,
 																		  this.addNodeButton,
-																		  this.titleTextBox,
-																		  this.titleLabel,
+																		  this.nodeTitleTextBox,
+																		  this.nodeTitleLabel,
 																		  this.tocTreeView});
 			this.Name = "TOCBuilder";
 			this.Size = new System.Drawing.Size(488, 216);
@@ -393,12 +393,12 @@ namespace TOCBuilderLibrary
 
 		private void addNodeButton_Click(object sender, System.EventArgs e)
 		{
-			if (titleTextBox.Text.Trim() == "")
+			if (nodeTitleTextBox.Text.Trim() == "")
 				return;
 			NodeBase target = SelectedOrRoot();
-			target.Nodes.Add(new RegularNode(titleTextBox.Text.Trim()));
+			target.Nodes.Add(new RegularNode(nodeTitleTextBox.Text.Trim()));
 			target.Expand();
-			titleTextBox.Text = "";
+			nodeTitleTextBox.Text = "";
 		}
 
 		private void cutButton_Click(object sender, System.EventArgs e)

@@ -46,7 +46,7 @@ namespace HelpIntegrationWizard.Tests
 				Assert.Equal(new[] {"Details"}, Texts(builder.RootCollection[0].Nodes));
 
 				// a regular node under the root, then the Pages run cut and pasted into it
-				builder.Controls["titleTextBox"].Text = "Group";
+				builder.Controls["nodeTitleTextBox"].Text = "Group";
 				Click(builder, "addNodeButton");
 				NodeBase group = (NodeBase)builder.RootCollection[4];
 				tree.SelectedNode = builder.RootCollection[3];
