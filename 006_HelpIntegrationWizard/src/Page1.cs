@@ -205,7 +205,7 @@ namespace HelpIntegrationWizard
 
 		/// <summary>
 		/// Makes the project's CollectionFiles folder with the collection file and its four index
-		/// files, and copies the post-build tool, its msi.dll replacement and the help
+		/// files (the TOC file comes from the next pages), and copies the post-build tool, its msi.dll replacement and the help
 		/// registration tables module there from the wizard's own folder.
 		/// </summary>
 		public void PerformWork2(WizardLibrary.WizardLibrary wizardLibrary)
@@ -231,6 +231,14 @@ namespace HelpIntegrationWizard
 			CollectionTOCProperties tocProps = new CollectionTOCProperties();
 			tocProps.FullPath = Path.Combine(collectionDir, ns + ".HxT");
 			CollectionFiles.CreateCollectionHxC(colProps, tocProps, indexes);
+
+			// the files of the collection, to be installed with the chosen ones
+			ArrayList collectionFiles = new ArrayList();
+			collectionFiles.Add(colProps.FullPath);
+			collectionFiles.Add(tocProps.FullPath);
+			foreach (CollectionIndexProperties indexProps in indexes)
+				collectionFiles.Add(indexProps.FullPath);
+			wizardLibrary.customData["CollectionFiles"] = collectionFiles;
 
 			string wizardDir = Path.GetDirectoryName(typeof(Page1).Assembly.Location);
 			foreach (string file in new string[] {"FixRegTables.exe", "FixRegTables.exe.config", "libmsireplacement.so", "MSHelp2_RegTables__RTL_---_---.msm"})

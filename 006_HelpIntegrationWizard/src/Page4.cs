@@ -140,10 +140,7 @@ namespace HelpIntegrationWizard
 			string collectionDir = Path.Combine(wizardLibrary.newProjectLocation, "CollectionFiles");
 
 			ArrayList sourceFiles = new ArrayList((ArrayList)wizardLibrary.customData["SourceFiles"]);
-			sourceFiles.Add(Path.Combine(collectionDir, ns + ".HxC"));
-			sourceFiles.Add(Path.Combine(collectionDir, ns + ".HxT"));
-			foreach (CollectionIndexProperties.Indexes index in Enum.GetValues(typeof(CollectionIndexProperties.Indexes)))
-				sourceFiles.Add(Path.Combine(collectionDir, ns + "_" + index + ".HxK"));
+			sourceFiles.AddRange((ArrayList)wizardLibrary.customData["CollectionFiles"]);
 			wizardLibrary.customData["SourceFiles"] = sourceFiles;
 
 			Registration registration = new Registration(Path.GetDirectoryName(typeof(Registration).Assembly.Location));
