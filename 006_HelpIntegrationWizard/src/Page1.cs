@@ -205,8 +205,8 @@ namespace HelpIntegrationWizard
 
 		/// <summary>
 		/// Makes the project's CollectionFiles folder with the collection file and its four index
-		/// files (the TOC file comes from the next pages), and copies the post-build tool, its msi.dll replacement and the help
-		/// registration tables module there from the wizard's own folder.
+		/// files (the TOC file comes from Page3), and copies the post-build tool, its msi.dll
+		/// replacement and the help registration tables module there from the wizard's own folder.
 		/// </summary>
 		public void PerformWork2(WizardLibrary.WizardLibrary wizardLibrary)
 		{
