@@ -60,7 +60,6 @@ namespace DeployPluginsLib
 		string OutputProject { get; set; }
 	}
 
-	[Guid("6F5A3C2E-8C55-4C8B-9D5E-3A1A2F0D0E01")]
 	public class VsdFolder : IVsdFolder
 	{
 		private string name;
