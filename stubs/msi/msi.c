@@ -54,17 +54,23 @@ static GObject *get_handle(void *h, HandleKind kind)
     return handles[i - 1].object;
 }
 
-/* Keeps a failure's details for MsiGetLastErrorRecord, and gives the caller its code. */
-static unsigned int fail(GError *error, unsigned int code)
+/* Keeps the outcome of a call for MsiGetLastErrorRecord, as msi.dll does, and gives the caller its
+   code: a success clears the record; a failure leaves one of libmsi's error code and message, or,
+   where libmsi gave no error, of the code returned and the detail given. */
+static unsigned int last_error(unsigned int code, GError *error, const char *detail)
 {
-    if (error != NULL) {
-        if (lastError != NULL)
-            g_object_unref(lastError);
-        lastError = libmsi_record_new(2);
-        libmsi_record_set_int(lastError, 1, error->code);
-        libmsi_record_set_string(lastError, 2, error->message);
+    const char *text = error != NULL ? error->message : detail;
+    if (lastError != NULL)
+        g_object_unref(lastError);
+    lastError = NULL;
+    if (code == ERROR_SUCCESS)
+        return code;
+    lastError = libmsi_record_new(text != NULL ? 2 : 1);
+    libmsi_record_set_int(lastError, 1, error != NULL ? error->code : (int)code);
+    if (text != NULL)
+        libmsi_record_set_string(lastError, 2, text);
+    if (error != NULL)
         g_error_free(error);
-    }
     return code;
 }
 
@@ -85,7 +91,7 @@ static unsigned int open_database(const char *path, guint flags, const char *per
     char *dbPath, *persistPath;
     *phDatabase = NULL;
     if (path == NULL)
-        return ERROR_INVALID_PARAMETER;
+        return last_error(ERROR_INVALID_PARAMETER, NULL, NULL);
     dbPath = unix_path(path);
     persistPath = unix_path(persist);
     db = libmsi_database_new(dbPath, flags, persistPath, &error);
@@ -99,7 +105,7 @@ static unsigned int open_database(const char *path, guint flags, const char *per
     }
     g_free(dbPath);
     g_free(persistPath);
-    return db == NULL ? fail(error, ERROR_OPEN_FAILED) : ERROR_SUCCESS;
+    return last_error(db == NULL ? ERROR_OPEN_FAILED : ERROR_SUCCESS, error, path);
 }
 
 /* MsiOpenDatabase with a numeric mode; Mono passes the mode as the pointer-sized argument. */
@@ -147,12 +153,12 @@ unsigned int MsiDatabaseOpenView(void *hDatabase, const char *szQuery, void **ph
     LibmsiQuery *query;
     *phView = NULL;
     if (db == NULL)
-        return ERROR_INVALID_HANDLE;
+        return last_error(ERROR_INVALID_HANDLE, NULL, NULL);
     query = libmsi_query_new(db, szQuery, &error);
     if (query == NULL)
-        return fail(error, ERROR_BAD_QUERY_SYNTAX);
+        return last_error(ERROR_BAD_QUERY_SYNTAX, error, NULL);
     *phView = new_handle(H_VIEW, query);
-    return ERROR_SUCCESS;
+    return last_error(ERROR_SUCCESS, NULL, NULL);
 }
 
 unsigned int MsiViewExecute(void *hView, void *hRecord)
@@ -161,12 +167,12 @@ unsigned int MsiViewExecute(void *hView, void *hRecord)
     LibmsiQuery *query = (LibmsiQuery *)get_handle(hView, H_VIEW);
     LibmsiRecord *params = NULL;
     if (query == NULL)
-        return ERROR_INVALID_HANDLE;
+        return last_error(ERROR_INVALID_HANDLE, NULL, NULL);
     if (hRecord != NULL && (params = (LibmsiRecord *)get_handle(hRecord, H_RECORD)) == NULL)
-        return ERROR_INVALID_HANDLE;
+        return last_error(ERROR_INVALID_HANDLE, NULL, NULL);
     if (!libmsi_query_execute(query, params, &error))
-        return fail(error, ERROR_FUNCTION_FAILED);
-    return ERROR_SUCCESS;
+        return last_error(ERROR_FUNCTION_FAILED, error, NULL);
+    return last_error(ERROR_SUCCESS, NULL, NULL);
 }
 
 unsigned int MsiViewFetch(void *hView, void **phRecord)
@@ -179,7 +185,7 @@ unsigned int MsiViewFetch(void *hView, void **phRecord)
         return ERROR_INVALID_HANDLE;
     record = libmsi_query_fetch(query, &error);
     if (record == NULL)
-        return error == NULL ? ERROR_NO_MORE_ITEMS : fail(error, ERROR_FUNCTION_FAILED);
+        return error == NULL ? ERROR_NO_MORE_ITEMS : last_error(ERROR_FUNCTION_FAILED, error, NULL);
     *phRecord = new_handle(H_RECORD, record);
     return ERROR_SUCCESS;
 }
@@ -237,13 +243,13 @@ unsigned int MsiDatabaseCommit(void *hDatabase)
     GError *error = NULL;
     LibmsiDatabase *db = (LibmsiDatabase *)get_handle(hDatabase, H_DATABASE);
     if (db == NULL)
-        return ERROR_INVALID_HANDLE;
+        return last_error(ERROR_INVALID_HANDLE, NULL, NULL);
     if (!libmsi_database_commit(db, &error))
-        return fail(error, ERROR_FUNCTION_FAILED);
+        return last_error(ERROR_FUNCTION_FAILED, error, NULL);
     /* committed: the file now holds what is to stay */
     g_free(handles[(size_t)hDatabase - 1].original);
     handles[(size_t)hDatabase - 1].original = NULL;
-    return ERROR_SUCCESS;
+    return last_error(ERROR_SUCCESS, NULL, NULL);
 }
 
 unsigned int MsiDatabaseMerge(void *hDatabase, void *hDatabaseMerge, const char *szTableName)
@@ -252,10 +258,10 @@ unsigned int MsiDatabaseMerge(void *hDatabase, void *hDatabaseMerge, const char 
     LibmsiDatabase *db = (LibmsiDatabase *)get_handle(hDatabase, H_DATABASE);
     LibmsiDatabase *merge = (LibmsiDatabase *)get_handle(hDatabaseMerge, H_DATABASE);
     if (db == NULL || merge == NULL)
-        return ERROR_INVALID_HANDLE;
+        return last_error(ERROR_INVALID_HANDLE, NULL, NULL);
     if (!libmsi_database_merge(db, merge, szTableName, &error))
-        return fail(error, ERROR_FUNCTION_FAILED);
-    return ERROR_SUCCESS;
+        return last_error(ERROR_FUNCTION_FAILED, error, NULL);
+    return last_error(ERROR_SUCCESS, NULL, NULL);
 }
 
 /* The record of the last failure, handed over once; a zero handle when there was none. */

@@ -9,6 +9,7 @@ namespace HelpIntegrationWizard.Tests
 		string projectDir;
 		string module;
 		string wizardFile;
+		int exitCode;
 
 		public FixRegTablesTests()
 		{
@@ -23,12 +24,12 @@ namespace HelpIntegrationWizard.Tests
 			TestFiles.BuildDatabase(module, "File", "Component");
 		}
 
-		/// <summary>Runs FixRegTables.exe as the post-build command names it and gives its log.</summary>
+		/// <summary>Runs FixRegTables.exe as the post-build command names it and gives its log; keeps its exit code.</summary>
 		string RunPostBuild(string builtOutput)
 		{
 			string log = Path.Combine(TestFiles.BinDir, "log.txt");
 			File.Delete(log);
-			TestFiles.Run(Path.Combine(TestFiles.BinDir, "FixRegTables.exe"), "\"" + builtOutput + "\" \"" + projectDir + "\\\\\"");
+			TestFiles.Run(Path.Combine(TestFiles.BinDir, "FixRegTables.exe"), "\"" + builtOutput + "\" \"" + projectDir + "\\\\\"", out exitCode);
 			return File.ReadAllText(log);
 		}
 
@@ -67,7 +68,9 @@ namespace HelpIntegrationWizard.Tests
 		[Fact]
 		public void AMissingModuleOrWizardFileIsLoggedAsAnError()
 		{
-			Assert.Contains("ERROR: The database could not be opened as requested.", RunPostBuild(Path.Combine(projectDir, "none.msm")));
+			string missing = Path.Combine(projectDir, "none.msm");
+			Assert.Contains("ERROR: The database could not be opened as requested.\n1: 110 2: " + missing + " \n", RunPostBuild(missing));
+			Assert.Equal(0, exitCode);
 
 			File.Delete(wizardFile);
 			Assert.Contains("ERROR: Could not find", RunPostBuild(module));

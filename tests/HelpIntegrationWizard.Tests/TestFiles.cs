@@ -97,6 +97,11 @@ namespace HelpIntegrationWizard.Tests
 
 		public static string Run(string program, string args)
 		{
+			return Run(program, args, out _);
+		}
+
+		public static string Run(string program, string args, out int exitCode)
+		{
 			ProcessStartInfo start = new ProcessStartInfo(program, args);
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;
@@ -106,6 +111,7 @@ namespace HelpIntegrationWizard.Tests
 				p.StandardError.ReadToEndAsync();
 				string output = p.StandardOutput.ReadToEnd();
 				p.WaitForExit();
+				exitCode = p.ExitCode;
 				return output;
 			}
 		}
