@@ -206,16 +206,11 @@ namespace HelpLibrary
                 fileStream.Read(new IntPtr((void*)c), (uint)fileStatStg.cbSize, out cbRead);
             }
 
-            // convert to a string
-            StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < b.Length; i++) 
-            {
-                // Bytes map one to one to chars, so multi-byte encodings are not decoded here.
-                sb.Append(Convert.ToChar(b[i]));
-            }
+            // convert to a string: UTF-8, or the encoding that a byte order mark names
+            string text = new StreamReader(new MemoryStream(b), true).ReadToEnd();
 
             // get rid of sequences of \" and replace them with single occurrences of "
-            return sb.ToString().Replace("\\\"", "\"");
+            return text.Replace("\\\"", "\"");
         }
 
         private XmlDocument HxTToXmlDocument(string xml)
@@ -227,7 +222,7 @@ namespace HelpLibrary
             xml = re.Replace(xml, "<!DOCTYPE HelpTOC");
 
             // convert the string to an XML document
-            MemoryStream stream = new MemoryStream(Encoding.Default.GetBytes(xml));
+            MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(xml));
             TextReader textReader = new StreamReader(stream, true);
             XmlDocument hxtDoc = new XmlDocument();
             // With no resolver, external entities and the DTD are never fetched.
@@ -258,7 +253,7 @@ namespace HelpLibrary
                     fileStream.Read(new IntPtr((void*)c), 400, out cbRead);
 
                     // convert to a string
-                    for (int i = 0; i < b.Length; i++) 
+                    for (int i = 0; i < cbRead; i++) 
                     {
                         // Each byte becomes one char, so this treats the page as single-byte text,
                         // and a title tag split across two chunks is still found because the text
@@ -268,12 +263,12 @@ namespace HelpLibrary
 
                     // look for the HTML title
                     match = re.Match(sb.ToString());
-                    // The whole buffer is appended each pass, not just cbRead bytes, so after a
-                    // short final read stale bytes from the previous chunk are searched too.
                     testedForMatch = match.Success;
                 }
                 while (!testedForMatch && cbRead > 0);
             }
+            if (Marshal.IsComObject(fileStream))
+                Marshal.ReleaseComObject(fileStream);
 
             if (!testedForMatch)
             {

@@ -9,7 +9,7 @@ namespace HelpIntegrationWizard.Tests
 {
 	public class HelpLibraryTests
 	{
-		const string Hxt = "<HelpTOC DTDVersion=\"1.0\"><HelpTOCNode Title=\"Intro\" Url=\"html/page0.htm\"><HelpTOCNode Title=\"Details\" Url=\"html/page1.htm\"/></HelpTOCNode><HelpTOCNode Title=\"Reference\"/></HelpTOC>";
+		const string Hxt = "<HelpTOC DTDVersion=\"1.0\"><HelpTOCNode Title=\"Intro\" Url=\"html/page0.htm\"><HelpTOCNode Title=\"Details\" Url=\"html/page1.htm\"/></HelpTOCNode><HelpTOCNode Title=\"Référence — Übersicht\"/></HelpTOC>";
 
 		[Fact]
 		public void ReadsTheTocFilesAndTitlesOfAnHxS()
@@ -19,6 +19,7 @@ namespace HelpIntegrationWizard.Tests
 			XmlDocument toc = hxs.GetHxTDoc();
 			Assert.Equal(2, toc.SelectNodes("HelpTOC/HelpTOCNode").Count);
 			Assert.Equal("Details", toc.SelectSingleNode("HelpTOC/HelpTOCNode/HelpTOCNode/@Title").Value);
+			Assert.Equal("Référence — Übersicht", toc.SelectSingleNode("HelpTOC/HelpTOCNode[2]/@Title").Value);
 			ArrayList files = hxs.GetHelpFilesList();
 			files.Sort();
 			Assert.Equal("/Docs.HxT /html/page0.htm /html/page1.htm", string.Join(" ", (string[])files.ToArray(typeof(string))));

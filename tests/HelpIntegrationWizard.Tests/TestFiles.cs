@@ -71,7 +71,7 @@ namespace HelpIntegrationWizard.Tests
 
 		static void Write(Stream stream, string text)
 		{
-			byte[] bytes = Encoding.ASCII.GetBytes(text);
+			byte[] bytes = Encoding.UTF8.GetBytes(text);
 			stream.Write(bytes, 0, bytes.Length);
 			stream.Dispose();
 		}
