@@ -245,7 +245,7 @@ namespace InstallerLibrary {
 		}
 
 		internal static void ThrowMsiException(MsiErrors error) {
-			// Codes not listed here return without throwing, and the caller carries on.
+			// Every failure code throws; one not listed here throws with its number.
 			switch (error) {
 				case MsiErrors.ERROR_CREATE_FAILED:
 					throw new Exception("The database could not be created.");
@@ -270,6 +270,12 @@ namespace InstallerLibrary {
 
 				case MsiErrors.ERROR_MORE_DATA:
 					throw new Exception("The provided buffer was too small.");
+
+				case MsiErrors.ERROR_DATATYPE_MISMATCH:
+					throw new Exception("The tables of the two databases have different columns.");
+
+				default:
+					throw new Exception("Windows Installer error " + (uint) error + ".");
 			}
 		}
 	}
@@ -287,6 +293,7 @@ namespace InstallerLibrary {
 		ERROR_INVALID_HANDLE_STATE = 1609,
 		ERROR_BAD_QUERY_SYNTAX = 1615,
 		ERROR_FUNCTION_FAILED = 1627,
+		ERROR_DATATYPE_MISMATCH = 1629,
 		ERROR_CREATE_FAILED = 1631
 	}
 }

@@ -93,6 +93,7 @@ namespace FixRegTables
 		protected virtual void Dispose(bool disposing)
 		{
 			MsiAPI.MsiCloseHandle(dbHandle);
+			dbHandle = IntPtr.Zero;
 		}
 	}
 }

@@ -92,8 +92,8 @@ namespace FixRegTables
         // initialize properly in that environment.
         internal static void ThrowMsiException(MsiErrors error)
         {
-            // Codes not listed here, including ERROR_SUCCESS and ERROR_NO_MORE_ITEMS, fall through
-            // without throwing, so callers must not rely on this method to stop on every failure.
+            // Callers pass only failures, and each throws; a code not listed here throws with its
+            // number.
             switch (error)
             {
                 case MsiErrors.ERROR_CREATE_FAILED:
@@ -112,6 +112,10 @@ namespace FixRegTables
                     throw new Exception("The handle was in an invalid state.");
                 case MsiErrors.ERROR_MORE_DATA:
                     throw new Exception("The provided buffer was too small.");
+                case MsiErrors.ERROR_DATATYPE_MISMATCH:
+                    throw new Exception("The tables of the two databases have different columns.");
+                default:
+                    throw new Exception("Windows Installer error " + (uint)error + ".");
             }
         }
     }

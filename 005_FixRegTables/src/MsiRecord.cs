@@ -80,6 +80,7 @@ namespace FixRegTables
 		protected virtual void Dispose(bool disposing)
 		{
 			MsiAPI.MsiCloseHandle(recHandle);
+			recHandle = IntPtr.Zero;
 		}
 	}
 }

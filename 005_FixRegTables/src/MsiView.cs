@@ -92,8 +92,9 @@ namespace FixRegTables
 
 		protected virtual void Dispose(bool disposing)
 		{
-			// This closes the handle on every call, whether from Dispose or the finalizer.
+			// The handle is cleared once closed, so a second call closes nothing.
 			MsiAPI.MsiCloseHandle(viewHandle);
+			viewHandle = IntPtr.Zero;
 		}
 	}
 }

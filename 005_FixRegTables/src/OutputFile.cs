@@ -127,11 +127,7 @@ namespace FixRegTables
 					helpTablesDB,
 					"_MergeErrors");
 			}
-			catch (Exception e)
-			{
-				_log.WriteLine("ERROR: " + e.Message);
-				_log.WriteLine(MsiInstaller.GetLastErrorMessage());
-			}
+			// A failed merge reaches Update, which logs it and stops before any fix-up.
 			finally
 			{
 				// Close it. 
@@ -404,9 +400,9 @@ namespace FixRegTables
 				string componentId = fetchResult.GetString(1);
 				string fileName = fetchResult.GetString(2);
 				fileName = fileName.Substring(fileName.LastIndexOf("|") + 1);
-				// This maps each long file name to its Component table key. A repeated name makes
-				// Add throw.
-				sourceFiles.Add(fileName, componentId);
+				// This maps each long file name to its Component table key. A name repeated in
+				// another folder keeps the last row's key.
+				sourceFiles[fileName] = componentId;
 				fetchResult.Dispose();
 			}
 			filesView.Dispose();
@@ -450,7 +446,7 @@ namespace FixRegTables
 				string componentId = fetchResult.GetString(1);
 				string fileName = fetchResult.GetString(2);
 				fileName = fileName.Substring(fileName.LastIndexOf("|") + 1);
-				sourceFiles.Add(fileName, componentId);
+				sourceFiles[fileName] = componentId;
 				fetchResult.Dispose();
 			}
 			filesView.Dispose();

@@ -28,9 +28,8 @@ namespace FixRegTables
 
                 string dir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 string logPath = Path.Combine(dir, "log.txt");
-                // OpenOrCreate does not truncate, so a shorter run leaves older text after the new
-                // output.
-                _log = new StreamWriter(new FileStream(logPath, FileMode.OpenOrCreate));
+                // Each run's log replaces the last one's.
+                _log = new StreamWriter(new FileStream(logPath, FileMode.Create));
 
                 // Fewer than two arguments throw here; the log is already open, so the error is
                 // written there.
@@ -91,6 +90,7 @@ namespace FixRegTables
         ERROR_INVALID_HANDLE_STATE = 1609,
         ERROR_BAD_QUERY_SYNTAX = 1615,
         ERROR_FUNCTION_FAILED = 1627,
+        ERROR_DATATYPE_MISMATCH = 1629,
         ERROR_CREATE_FAILED = 1631
     };
 }

@@ -93,15 +93,19 @@ namespace DeploymentLibrary
                 // Only the first SourceFile decides the direction. A non-empty ComponentID means
                 // the wizard's GUIDs are pushed into the package. Otherwise the GUIDs the build
                 // generated are written back into the wizard file.
-                if (components.Count > 0 && components.Item(0).SelectSingleNode("ComponentID").InnerText != "")
+                // A project with no wizard file of its own has no components to sync.
+                if (components != null && components.Count > 0 && components.Item(0).SelectSingleNode("ComponentID").InnerText != "")
                     FixUpComponentTable();
-                else if (components.Count > 0)
+                else if (components != null && components.Count > 0)
                     FixUpWizardFile();
 
-                // Any exception above skips Commit, and the catch swallows it.
+                // Any exception above skips Commit, and the caller is told why.
                 outputFileDB.Commit();
             }
-            catch {}
+            catch (Exception e)
+            {
+                throw new Exception(Path.GetFileName(outputFilePath) + " was not updated: " + e.Message, e);
+            }
         }
 
         public bool IsWizardProject
@@ -168,15 +172,8 @@ namespace DeploymentLibrary
             view.Execute();
             view.Dispose();
 
-            view = 
-                outputFileDB.OpenView("INSERT INTO IntegrationWizard (Namespace, Target, Description, UseParentHxQ, SourceFilesList) " +
-                                      "VALUES ('" + theNamespace + "', " +
-                                                    "'" + target + "', " +
-                                                    "'" + description + "', " +
-                                                    "'" + useParentHxQ + "', " +
-                                                    "'" + sourceFilesList + "')");
-            view.Execute();
-            view.Dispose();
+            ExecuteQuery("INSERT INTO IntegrationWizard (Namespace, Target, Description, UseParentHxQ, SourceFilesList) VALUES (?, ?, ?, ?, ?)",
+                         theNamespace, target, description, useParentHxQ, sourceFilesList);
 
             // Listing the table in ModuleIgnoreTable keeps it from being merged into a package
             // that consumes this module. Consuming projects read it back in GetMergeModuleData.
@@ -309,11 +306,8 @@ namespace DeploymentLibrary
                     ArrayList wizardInfo = (ArrayList) wizardData[fileName];
                     string theNamespace = (string) wizardInfo[(int) WizardDataIndexes.Namespace];
                     string description = (string) wizardInfo[(int) WizardDataIndexes.Description];
-                    string sqlCommand = "INSERT INTO HelpNamespace (NamespaceKey, NamespaceName, File_Collection, Description) VALUES ('" + 
-                        theNamespace.Replace(".", "_") + "', '" + theNamespace + "', '" + (string) sourceFiles[fileName] + "', '" + description + "')";
-                    MsiView view = outputFileDB.OpenView(sqlCommand);
-                    view.Execute();
-                    view.Dispose();
+                    ExecuteQuery("INSERT INTO HelpNamespace (NamespaceKey, NamespaceName, File_Collection, Description) VALUES (?, ?, ?, ?)",
+                        theNamespace.Replace(".", "_"), theNamespace, (string) sourceFiles[fileName], description);
                 }
         }
 
@@ -348,12 +342,8 @@ namespace DeploymentLibrary
                             altHelpFileKey = (string) sourceFiles[hxiFileName];
                             break;
                         }
-                    string sqlStatement = "INSERT INTO HelpFile (HelpFileKey, HelpFileName, LangID, File_HxS, File_HxI, File_HxQ, File_HxR, File_Samples) VALUES ('"
-                        + helpFileKey + "', '" + helpFileName + "', '" + helpLangID + "', '" + sourceFileKey + "', '" + altHelpFileKey + "', '" 
-                        + fileFileKey + "', '" + indexFileKey + "', '" + samplesFileKey + "')";
-                    MsiView view = outputFileDB.OpenView(sqlStatement);
-                    view.Execute();
-                    view.Dispose();
+                    ExecuteQuery("INSERT INTO HelpFile (HelpFileKey, HelpFileName, LangID, File_HxS, File_HxI, File_HxQ, File_HxR, File_Samples) VALUES (?, ?, ?, ?, ?, ?, ?, ?)",
+                        helpFileKey, helpFileName, helpLangID, sourceFileKey, altHelpFileKey, fileFileKey, indexFileKey, samplesFileKey);
                 }
         }
 
@@ -366,10 +356,7 @@ namespace DeploymentLibrary
                     string helpFileKey = Path.GetFileNameWithoutExtension(fileName);
                     ArrayList wizardInfo = (ArrayList) wizardData[fileName];
                     string theNamespace = (string) wizardInfo[(int) WizardDataIndexes.Namespace];
-                    string sqlStatement = "INSERT INTO HelpFileToNamespace (HelpFile_, HelpNamespace_) VALUES ('" + helpFileKey + "', '" + theNamespace.Replace(".", "_") + "')";
-                    MsiView view = outputFileDB.OpenView(sqlStatement);
-                    view.Execute();
-                    view.Dispose();
+                    ExecuteQuery("INSERT INTO HelpFileToNamespace (HelpFile_, HelpNamespace_) VALUES (?, ?)", helpFileKey, theNamespace.Replace(".", "_"));
                 }
         }
 
@@ -382,13 +369,13 @@ namespace DeploymentLibrary
                     string hxTFileKey = (string) sourceFiles[fileName];
                     ArrayList wizardInfo = (ArrayList) wizardData[fileName];
                     string theNamespace = (string) wizardInfo[(int) WizardDataIndexes.Namespace];
-                    string parentNamespaceKey = Registration.GetParentNamespace(this.proj);
-                    string parentNamespaceHxT = Registration.GetParentNamespaceHxT(this.proj);
-                    string sqlStatement = "INSERT INTO HelpPlugin (HelpNamespace_, HelpNamespace_Parent, File_HxT, File_HxA, File_ParentHxT) VALUES ('" + theNamespace.Replace(".", "_") 
-                        + "', '" + parentNamespaceKey + "', '" + hxTFileKey + "', '" + hxAFileKey + "', '" + parentNamespaceHxT + "')";
-                    MsiView view = outputFileDB.OpenView(sqlStatement);
-                    view.Execute();
-                    view.Dispose();
+                    // The target comes with the file's own wizard data, which a consumed module
+                    // gives where the project has no wizard file.
+                    string target = (string) wizardInfo[(int) WizardDataIndexes.Target];
+                    string parentNamespaceKey = Registration.GetParentNamespace(target);
+                    string parentNamespaceHxT = Registration.GetParentNamespaceHxT(target);
+                    ExecuteQuery("INSERT INTO HelpPlugin (HelpNamespace_, HelpNamespace_Parent, File_HxT, File_HxA, File_ParentHxT) VALUES (?, ?, ?, ?, ?)",
+                        theNamespace.Replace(".", "_"), parentNamespaceKey, hxTFileKey, hxAFileKey, parentNamespaceHxT);
                 }
         }
 
@@ -403,8 +390,8 @@ namespace DeploymentLibrary
                 string component = record.GetString(1);
                 string shortFileName = record.GetString(2);
                 shortFileName = shortFileName.Substring(shortFileName.LastIndexOf("|") + 1);
-                // Add throws if two File rows share a long name.
-                fileToComponent.Add(shortFileName, component);
+                // Files of the same long name in other folders don't stop the update.
+                fileToComponent[shortFileName] = component;
                 record.Dispose();
             }
             view.Dispose();
@@ -416,9 +403,7 @@ namespace DeploymentLibrary
                     string componentID = file.SelectSingleNode("ComponentID").InnerText;
                     // Component is the package's row key, taken from File.Component_. ComponentId
                     // receives the GUID recorded in the wizard file.
-                    view = outputFileDB.OpenView("UPDATE Component SET ComponentId='" + componentID + "' WHERE Component='" + (string) fileToComponent[shortFileName] + "'");
-                    view.Execute();
-                    view.Dispose();
+                    ExecuteQuery("UPDATE Component SET ComponentId=? WHERE Component=?", componentID, (string) fileToComponent[shortFileName]);
                 }
             }
         }
@@ -436,7 +421,7 @@ namespace DeploymentLibrary
                 string component = record.GetString(1);
                 string shortFileName = record.GetString(2);
                 shortFileName = shortFileName.Substring(shortFileName.LastIndexOf("|") + 1);
-                fileToComponent.Add(shortFileName, component);
+                fileToComponent[shortFileName] = component;
                 record.Dispose();
             }
             view.Dispose();
@@ -477,6 +462,28 @@ namespace DeploymentLibrary
                     record.Dispose();
             }
             return output;
+        }
+
+        /// <summary>
+        /// Runs a query whose ? markers take the given values in order.
+        /// </summary>
+        private void ExecuteQuery(string sqlQuery, params string[] values)
+        {
+            MsiRecord record = MsiInstaller.CreateRecord((uint) values.Length);
+            MsiView view = null;
+            try
+            {
+                for (int i = 0; i < values.Length; i++)
+                    record.SetString((uint) i + 1, values[i]);
+                view = outputFileDB.OpenView(sqlQuery);
+                view.Execute(record);
+            }
+            finally
+            {
+                if (view != null)
+                    view.Dispose();
+                record.Dispose();
+            }
         }
    }
 }

@@ -16,6 +16,7 @@
 #define ERROR_NO_MORE_ITEMS 259
 #define ERROR_BAD_QUERY_SYNTAX 1615
 #define ERROR_FUNCTION_FAILED 1627
+#define ERROR_DATATYPE_MISMATCH 1629
 
 /* Database open modes as MsiOpenDatabase takes them (MSIDBOPEN_*). */
 enum { MODE_READONLY, MODE_TRANSACT, MODE_DIRECT, MODE_CREATE, MODE_CREATEDIRECT };
@@ -259,8 +260,9 @@ unsigned int MsiDatabaseMerge(void *hDatabase, void *hDatabaseMerge, const char 
     LibmsiDatabase *merge = (LibmsiDatabase *)get_handle(hDatabaseMerge, H_DATABASE);
     if (db == NULL || merge == NULL)
         return last_error(ERROR_INVALID_HANDLE, NULL, NULL);
+    /* tables of the same name with other columns fail as msi.dll fails them */
     if (!libmsi_database_merge(db, merge, szTableName, &error))
-        return last_error(ERROR_FUNCTION_FAILED, error, NULL);
+        return last_error(error != NULL && error->code == LIBMSI_RESULT_DATATYPE_MISMATCH ? ERROR_DATATYPE_MISMATCH : ERROR_FUNCTION_FAILED, error, NULL);
     return last_error(ERROR_SUCCESS, NULL, NULL);
 }
 

@@ -25,7 +25,7 @@ namespace DeploymentLibrary.Earlier.Tests
 			foreach (string name in new[] {"Docs.HxS", "Docs.HxI", "Coll.HxC", "Coll.HxT", "Coll.HxQ", "Coll.HxR"})
 				files += "<SourceFile><Name>" + name + "</Name><ComponentID>" + (name == "Docs.HxS" ? docsComponentId : "") + "</ComponentID></SourceFile>";
 			string path = Path.Combine(collectionDir, "IntegrationWizard.xml");
-			File.WriteAllText(path, "<WizardData><ProjectType>" + projectType + "</ProjectType><Target>Visual Studio .NET 2003</Target><Namespace>My.Help</Namespace><Description>My help</Description><UseParentHxQ>True</UseParentHxQ><SourceFiles>" + files + "</SourceFiles></WizardData>");
+			File.WriteAllText(path, "<WizardData><ProjectType>" + projectType + "</ProjectType><Target>Visual Studio .NET 2003</Target><Namespace>My.Help</Namespace><Description>The team's help</Description><UseParentHxQ>True</UseParentHxQ><SourceFiles>" + files + "</SourceFiles></WizardData>");
 			return path;
 		}
 
@@ -53,11 +53,11 @@ namespace DeploymentLibrary.Earlier.Tests
 
 			new OutputFile(module.Project).Update();
 
-			Assert.Equal(new[] {"My_Help\tMy.Help\tF_Coll_HxC\tMy help"}, TestFiles.Rows(msm, "HelpNamespace"));
+			Assert.Equal(new[] {"My_Help\tMy.Help\tF_Coll_HxC\tThe team's help"}, TestFiles.Rows(msm, "HelpNamespace"));
 			Assert.Equal(new[] {"Docs\tDocs\t1033\tF_Docs_HxS\tF_Docs_HxI\tF_Coll_HxQ\tF_Coll_HxR\t"}, TestFiles.Rows(msm, "HelpFile"));
 			Assert.Equal(new[] {"Docs\tMy_Help"}, TestFiles.Rows(msm, "HelpFileToNamespace"));
 			Assert.Equal(new[] {"My_Help\tMS.VSCC.2003\tF_Coll_HxT\t\t_DEFAULT"}, TestFiles.Rows(msm, "HelpPlugin"));
-			Assert.Equal(new[] {"My.Help\tVisual Studio .NET 2003\tMy help\tTrue\tDocs.HxS;Docs.HxI;Coll.HxC;Coll.HxT;Coll.HxQ;Coll.HxR"}, TestFiles.Rows(msm, "IntegrationWizard"));
+			Assert.Equal(new[] {"My.Help\tVisual Studio .NET 2003\tThe team's help\tTrue\tDocs.HxS;Docs.HxI;Coll.HxC;Coll.HxT;Coll.HxQ;Coll.HxR"}, TestFiles.Rows(msm, "IntegrationWizard"));
 			XmlDocument wizardDoc = new XmlDocument();
 			wizardDoc.Load(wizardFile);
 			Assert.Equal("{11111111-1111-1111-1111-111111111111}", wizardDoc.SelectSingleNode("WizardData/SourceFiles/SourceFile[Name='Docs.HxS']/ComponentID").InnerText);
@@ -74,6 +74,12 @@ namespace DeploymentLibrary.Earlier.Tests
 			DeploymentProject.AddMissingMergeModules(setup.Project);
 			DeploymentProject.AddMissingMergeModules(setup.Project);
 			Assert.Equal(new[] {"Help.msm", "MSHelp2_RegTables__RTL_---_---.msm"}, Array.ConvertAll(TestFiles.Items(setup.Project, "MergeModule").ToArray(), m => ((IVsdModule)m).Name));
+
+			// with no wizard file of its own, the setup's tables are filled from the module's data
+			string msi = BuiltOutput(setup.Project, "File", "Component", "HelpNamespace", "HelpFile", "HelpFileToNamespace", "HelpPlugin", "HelpFilter", "HelpFilterToNamespace");
+			new OutputFile(setup.Project).Update();
+			Assert.Equal(new[] {"My_Help\tMy.Help\tF_Coll_HxC\tThe team's help"}, TestFiles.Rows(msi, "HelpNamespace"));
+			Assert.Equal(new[] {"My_Help\tMS.VSCC.2003\tF_Coll_HxT\t\t_DEFAULT"}, TestFiles.Rows(msi, "HelpPlugin"));
 		}
 
 		[Fact]
@@ -88,7 +94,7 @@ namespace DeploymentLibrary.Earlier.Tests
 
 			Assert.Equal(2, TestFiles.Items(setup.Project, "MergeModule").Count);
 			Assert.Contains("C_Docs_HxS\t{AAAAAAAA-0000-0000-0000-000000000001}\tTARGETDIR\t0\t\tF_Docs_HxS", TestFiles.Rows(msi, "Component"));
-			Assert.Equal(new[] {"My_Help\tMy.Help\tF_Coll_HxC\tMy help"}, TestFiles.Rows(msi, "HelpNamespace"));
+			Assert.Equal(new[] {"My_Help\tMy.Help\tF_Coll_HxC\tThe team's help"}, TestFiles.Rows(msi, "HelpNamespace"));
 		}
 
 		[Fact]
@@ -102,6 +108,23 @@ namespace DeploymentLibrary.Earlier.Tests
 			BuiltOutput(plain.Project, "File", "Component");
 			Assert.False(DeploymentProject.IsWizardProject(plain.Project));
 			Assert.Equal("Can't update a nonwizard project.", Assert.Throws<Exception>(() => new OutputFile(plain.Project).Update()).Message);
+		}
+
+		[Fact]
+		public void AFailedUpdateIsReportedAndAMergeOfOtherColumnsIsRefused()
+		{
+			DeploymentProject setup = new DeploymentProject(TestFiles.NewWizard(dte, dir, "Setup", "Installer"));
+			WriteWizardFile(setup.Project, "Installer", "");
+			string msi = BuiltOutput(setup.Project, "File", "Component");
+			Assert.Equal("Setup.msi was not updated: Invalid SQL string.", Assert.Throws<Exception>(() => new OutputFile(setup.Project).Update()).Message);
+
+			// the package's File table has other columns than the module's
+			string module = Path.Combine(dir, "Other.msm");
+			TestFiles.BuildDatabase(module, "ModuleIgnoreTable");
+			InstallerLibrary.MsiDatabase moduleDB = InstallerLibrary.MsiInstaller.OpenDatabase(module, InstallerLibrary.MsiDatabase.DatabaseMode.Direct);
+			moduleDB.OpenView("CREATE TABLE File (File CHAR(72) NOT NULL, Size SHORT PRIMARY KEY File)").Execute();
+			InstallerLibrary.MsiDatabase packageDB = InstallerLibrary.MsiInstaller.OpenDatabase(msi, InstallerLibrary.MsiDatabase.DatabaseMode.Direct);
+			Assert.Equal("The tables of the two databases have different columns.", Assert.Throws<Exception>(() => packageDB.Merge(moduleDB, "_MergeErrors")).Message);
 		}
 
 		[Fact]
