@@ -253,14 +253,14 @@ namespace WizardLibrary {
 			wizardType = (string) ContextParams[0];
 
 			// We're creating a new Project
-			if (string.Compare(wizardType, "{0F90E1D0-4999-11D1-B6D1-00A0C90F2744}", true) == 0) {
+			if (string.Compare(wizardType, Constants.vsWizardNewProject, true) == 0) {
 				newProjectName = (string) ContextParams[1];
 				newProjectLocation = (string) ContextParams[2];
 				visualStudioInstallDirectory = (string) ContextParams[3];
 				exclusiveProject = (bool) ContextParams[4];
 				newSolutionName = (string) ContextParams[5];
 				runSilent = (bool) ContextParams[6];
-			} else if (string.Compare(wizardType, "{0F90E1D1-4999-11D1-B6D1-00A0C90F2744}", true) == 0) {
+			} else if (string.Compare(wizardType, Constants.vsWizardAddItem, true) == 0) {
 				projectName = (string) ContextParams[1];
 				projectItems = (ProjectItems) ContextParams[2];
 				newItemLocation = (string) ContextParams[3];
@@ -274,7 +274,7 @@ namespace WizardLibrary {
 			
 			// Subclasses add their pages here, so the page count must only be read after this
 			// call.
-			Execute((DTE) Application);
+			Execute(application);
 
 
 			// With no pages and no silent run, retval keeps whatever value the caller passed in.
@@ -296,11 +296,11 @@ namespace WizardLibrary {
 
 				// The owner handle from Visual Studio makes the dialog modal to the IDE window.
 				this.ShowDialog(new WinWrapper(hwndOwner));
-				retval = (EnvDTE.wizardResult) wizardResult;
+				retval = wizardResult;
 			} else if (runSilent) {
 				// A silent run skips the UI and performs every page's work at once.
 				finishButton_Click(null,null);
-				retval = (EnvDTE.wizardResult) wizardResult;
+				retval = wizardResult;
 			}
 		}
 
@@ -351,9 +351,9 @@ namespace WizardLibrary {
 			Window fileWin;
 			TextDocument txtDoc;
 			TextRanges tr = null;
-			int flags = 262; 
+			int flags = (int) (vsFindOptions.vsFindOptionsFromStart | vsFindOptions.vsFindOptionsMatchCase | vsFindOptions.vsFindOptionsMatchWholeWord);
             
-			fileWin = projectItem.Open("{7651A703-06E5-11D1-8EBD-00A0C90F26EA}");        
+			fileWin = projectItem.Open(Constants.vsViewKindTextView);        
 			txtDoc = (TextDocument) fileWin.Document.Object("TextDocument");
                   
 			// Every match in the document is replaced. The file is left open in the editor.
@@ -365,10 +365,10 @@ namespace WizardLibrary {
 			EditPoint endPoint = null;
 			EditPoint EP, EP2;
 			TextRanges tr = null;
-			int flags = 6; 
+			int flags = (int) (vsFindOptions.vsFindOptionsMatchCase | vsFindOptions.vsFindOptionsMatchWholeWord);
 			Window fileWin;
 			TextDocument txtDoc;
-			fileWin = projectItem.Open("{7651A703-06E5-11D1-8EBD-00A0C90F26EA}");        
+			fileWin = projectItem.Open(Constants.vsViewKindTextView);        
 			txtDoc = (TextDocument) fileWin.Document.Object("TextDocument");
 
 			EP = txtDoc.StartPoint.CreateEditPoint();
@@ -482,8 +482,7 @@ namespace WizardLibrary {
 
 		private void helpButton_Click(object sender, System.EventArgs e)
 		{
-			IWizardPage page = currentPage;
-			page.ShowHelp();
+			currentPage.ShowHelp();
 		}
 
 		private void cancelButton_Click(object sender, System.EventArgs e)
