@@ -190,17 +190,17 @@ namespace DeploymentLibrary
             MsiRecord record;
             while ((record = view.Fetch()) !=  null)
             {
-                string shortFileName = record.GetString(2);
+                string fileName = record.GetString(2);
                 // FileName can hold "short|long" names, and only the part after the last bar is
                 // kept. For example, "DOCS~1.HXS|Docs.HxS" gives "Docs.HxS". With no bar,
                 // LastIndexOf gives -1, so the whole name is kept.
-                shortFileName = shortFileName.Substring(shortFileName.LastIndexOf("|") + 1);
-                if (IsSourceFile(shortFileName))
+                fileName = fileName.Substring(fileName.LastIndexOf("|") + 1);
+                if (IsSourceFile(fileName))
                 {
                     string fileKey = record.GetString(1);
                     // SortedList.Add throws on a duplicate key. Two File rows with the same long
                     // name stop construction.
-                    output.Add(shortFileName, fileKey);
+                    output.Add(fileName, fileKey);
                 }
                 record.Dispose();
             }
@@ -235,11 +235,11 @@ namespace DeploymentLibrary
                 components = doc.SelectNodes("WizardData/SourceFiles/SourceFile");
                 foreach (XmlNode file in components)
                 {
-                    string shortFileName = file.SelectSingleNode("Name").InnerText;
+                    string fileName = file.SelectSingleNode("Name").InnerText;
                     // Every source file from this wizard file maps to the same list instance. The
                     // SourceFilesList entry appended below is therefore seen through every key.
-                    wizardData[shortFileName] = wizardInfo;
-                    sourceFilesList += shortFileName + ";";
+                    wizardData[fileName] = wizardInfo;
+                    sourceFilesList += fileName + ";";
                 }
                 if (doc.SelectSingleNode("WizardData/ProjectType").InnerText == "MergeModule")
                 {
@@ -274,9 +274,9 @@ namespace DeploymentLibrary
                     wizardInfo.Add(record.GetString((uint) WizardTableColumns.Target));
                     wizardInfo.Add(record.GetString((uint) WizardTableColumns.Description));
                     wizardInfo.Add(record.GetString((uint) WizardTableColumns.UseParentHxQ));
-                    string[] shortFileNames = Regex.Split(record.GetString((uint) WizardTableColumns.SourceFilesList), ";");
-                    foreach (string shortFileName in shortFileNames)
-                        wizardData[shortFileName] = wizardInfo;
+                    string[] fileNames = Regex.Split(record.GetString((uint) WizardTableColumns.SourceFilesList), ";");
+                    foreach (string fileName in fileNames)
+                        wizardData[fileName] = wizardInfo;
                 }
                 catch {}
                 finally
@@ -313,37 +313,36 @@ namespace DeploymentLibrary
 
         private void FixUpHelpFileTable()
         {
-            string fileFileKey = "";
-            string indexFileKey = "";
+            string hxqFileKey = "";
+            string hxrFileKey = "";
             string samplesFileKey = "";
             // If several .HxQ or .HxR files exist, the last one in key order wins.
             foreach (string fileName in sourceFiles.GetKeyList())
                 if (fileName.ToUpper().EndsWith(".HXQ"))
-                    fileFileKey = (string) sourceFiles[fileName];
+                    hxqFileKey = (string) sourceFiles[fileName];
                 else if (fileName.ToUpper().EndsWith(".HXR"))
-                    indexFileKey = (string) sourceFiles[fileName];
+                    hxrFileKey = (string) sourceFiles[fileName];
             // The parent's HxQ is used only for a merge module whose UseParentHxQ is exactly
             // "True".
-            if (fileFileKey == "" && mergeModuleWizardData != null && (string) mergeModuleWizardData[(int) WizardDataIndexes.UseParentHxQ] == "True")
-                fileFileKey = Registration.GetParentNamespaceHxQ(this.proj);
-            foreach (string shortFileName in sourceFiles.GetKeyList())
-                if (shortFileName.ToUpper().EndsWith(".HXS"))
+            if (hxqFileKey == "" && mergeModuleWizardData != null && (string) mergeModuleWizardData[(int) WizardDataIndexes.UseParentHxQ] == "True")
+                hxqFileKey = Registration.GetParentNamespaceHxQ(this.proj);
+            foreach (string fileName in sourceFiles.GetKeyList())
+                if (fileName.ToUpper().EndsWith(".HXS"))
                 {
-                    string sourceFileKey = (string) sourceFiles[shortFileName];
+                    string sourceFileKey = (string) sourceFiles[fileName];
                     // HelpFileKey is the base name, so "Docs.HxS" gives "Docs".
                     // FixUpHelpFileToNamespaceTable derives the same key.
-                    string helpFileKey = Path.GetFileNameWithoutExtension(shortFileName);
-                    string helpFileName = helpFileKey;
+                    string helpFileKey = Path.GetFileNameWithoutExtension(fileName);
                     string helpLangID = GetHxSLangID(sourceFileKey);
-                    string altHelpFileKey = "";
+                    string hxiFileKey = "";
                     foreach (string hxiFileName in sourceFiles.GetKeyList())
-                        if (hxiFileName.ToUpper() == helpFileName.ToUpper() + ".HXI")
+                        if (hxiFileName.ToUpper() == helpFileKey.ToUpper() + ".HXI")
                         {
-                            altHelpFileKey = (string) sourceFiles[hxiFileName];
+                            hxiFileKey = (string) sourceFiles[hxiFileName];
                             break;
                         }
                     ExecuteQuery("INSERT INTO HelpFile (HelpFileKey, HelpFileName, LangID, File_HxS, File_HxI, File_HxQ, File_HxR, File_Samples) VALUES (?, ?, ?, ?, ?, ?, ?, ?)",
-                        helpFileKey, helpFileName, helpLangID, sourceFileKey, altHelpFileKey, fileFileKey, indexFileKey, samplesFileKey);
+                        helpFileKey, helpFileKey, helpLangID, sourceFileKey, hxiFileKey, hxqFileKey, hxrFileKey, samplesFileKey);
                 }
         }
 
@@ -388,22 +387,22 @@ namespace DeploymentLibrary
             while ((record = view.Fetch()) != null)
             {
                 string component = record.GetString(1);
-                string shortFileName = record.GetString(2);
-                shortFileName = shortFileName.Substring(shortFileName.LastIndexOf("|") + 1);
+                string fileName = record.GetString(2);
+                fileName = fileName.Substring(fileName.LastIndexOf("|") + 1);
                 // Files of the same long name in other folders don't stop the update.
-                fileToComponent[shortFileName] = component;
+                fileToComponent[fileName] = component;
                 record.Dispose();
             }
             view.Dispose();
             foreach (XmlNode file in components)
             {
-                string shortFileName = file.SelectSingleNode("Name").InnerText;
-                if (fileToComponent.Contains(shortFileName))
+                string fileName = file.SelectSingleNode("Name").InnerText;
+                if (fileToComponent.Contains(fileName))
                 {
                     string componentID = file.SelectSingleNode("ComponentID").InnerText;
                     // Component is the package's row key, taken from File.Component_. ComponentId
                     // receives the GUID recorded in the wizard file.
-                    ExecuteQuery("UPDATE Component SET ComponentId=? WHERE Component=?", componentID, (string) fileToComponent[shortFileName]);
+                    ExecuteQuery("UPDATE Component SET ComponentId=? WHERE Component=?", componentID, (string) fileToComponent[fileName]);
                 }
             }
         }
@@ -419,9 +418,9 @@ namespace DeploymentLibrary
             while ((record = view.Fetch()) != null)
             {
                 string component = record.GetString(1);
-                string shortFileName = record.GetString(2);
-                shortFileName = shortFileName.Substring(shortFileName.LastIndexOf("|") + 1);
-                fileToComponent[shortFileName] = component;
+                string fileName = record.GetString(2);
+                fileName = fileName.Substring(fileName.LastIndexOf("|") + 1);
+                fileToComponent[fileName] = component;
                 record.Dispose();
             }
             view.Dispose();
@@ -433,9 +432,9 @@ namespace DeploymentLibrary
             doc.Load(collectionRoot + "IntegrationWizard.xml");
             foreach (XmlNode file in doc.SelectNodes("WizardData/SourceFiles/SourceFile"))
             {
-                string shortFileName = file.SelectSingleNode("Name").InnerText;
-                if (fileToComponent.Contains(shortFileName))
-                    file.SelectSingleNode("ComponentID").InnerText = (string) fileToComponent[shortFileName];
+                string fileName = file.SelectSingleNode("Name").InnerText;
+                if (fileToComponent.Contains(fileName))
+                    file.SelectSingleNode("ComponentID").InnerText = (string) fileToComponent[fileName];
             }
             doc.Save(collectionRoot + "IntegrationWizard.xml");
         }
