@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Collections;
-using FixRegTables;
 
 namespace FixRegTables
 {
@@ -262,20 +261,20 @@ namespace FixRegTables
 		private void FixUpHelpFileTable()
 		{
 			_log.WriteLine("Updating HelpFile table");
-			// first, find the Query (hxq) and Examples (hxr) and the HxI File names (if any)
-			string hxqFileName = "";
-			string hxrFileName = "";
-			string hxiFileName = "";
+			// first, find the Query (hxq) and Examples (hxr) and the HxI file keys (if any)
+			string hxqFileKey = "";
+			string hxrFileKey = "";
+			string hxiFileKey = "";
 			// If several .HxQ or .HxR files exist, the last one in sorted name order wins.
 			foreach (string key in _sourceFiles.GetKeyList())
 			{
 				if (key.ToUpper().EndsWith(".HXQ"))
 				{
-					hxqFileName = (string)_sourceFiles[key];
+					hxqFileKey = (string)_sourceFiles[key];
 				}
 				else if (key.ToUpper().EndsWith(".HXR"))
 				{
-					hxrFileName = (string)_sourceFiles[key];
+					hxrFileKey = (string)_sourceFiles[key];
 				}
 			}
 
@@ -283,27 +282,26 @@ namespace FixRegTables
 			{
 				if (key.ToUpper().EndsWith(".HXS")) //found the HXS file -- update HelpFileTable
 				{
-					string helpFileName = (string)_sourceFiles[key];
+					string hxsFileKey = (string)_sourceFiles[key];
 					// The HxS base name doubles as the HelpFile key, e.g. "Coll.HxS" gives "Coll".
 					string helpFileKey = System.IO.Path.GetFileNameWithoutExtension(key); //should be key w/o the extension (hxs)
-					string helpFileName2 = helpFileKey;
-					string helpFileLangID = GetHxSLangID(helpFileName);
+					string helpFileLangID = GetHxSLangID(hxsFileKey);
 
 					//find the HxI file
-					hxiFileName = "";
+					hxiFileKey = "";
 					// The HxI is matched case-insensitively by the same base name as the HxS.
 					// Without a match the field stays empty.
 					foreach (string keyHxI in _sourceFiles.GetKeyList())
 					{
 						if (keyHxI.ToUpper() == (helpFileKey.ToUpper() + ".HXI"))
 						{
-							hxiFileName = (string)_sourceFiles[keyHxI];
+							hxiFileKey = (string)_sourceFiles[keyHxI];
 							break;
 						}
 					}
 					string keyQuery = "INSERT INTO HelpFile (HelpFileKey, HelpFileName, LangID, File_HxS, File_HxI, File_HxQ, File_HxR, File_Samples) VALUES (?, ?, ?, ?, ?, ?, ?, '')";
 					_log.WriteLine("    " + keyQuery);
-					ExecuteQuery(keyQuery, helpFileKey, helpFileName2, helpFileLangID, helpFileName, hxiFileName, hxqFileName, hxrFileName);
+					ExecuteQuery(keyQuery, helpFileKey, helpFileKey, helpFileLangID, hxsFileKey, hxiFileKey, hxqFileKey, hxrFileKey);
 				}
 			}
 			_log.WriteLine();
