@@ -238,8 +238,8 @@ namespace DeploymentLibrary
 			}
 
 			// Get file collection.
-			IVsdFilePlugIn shellPlugin = (IVsdFilePlugIn) plugins.Item("File");
-			IVsdManagedCollection shellCollection = shellPlugin.Items;
+			IVsdFilePlugIn filePlugin = (IVsdFilePlugIn) plugins.Item("File");
+			IVsdManagedCollection fileCollection = filePlugin.Items;
 
 			foreach (string file in sourceFiles)
 			{
@@ -250,7 +250,7 @@ namespace DeploymentLibrary
 				// "C:\Help\a.HxS" gives "a.HxS".
 				f.TargetName = (file.Substring(file.LastIndexOfAny(new char[] {'\\', '/'}) + 1));
 
-				shellCollection.Add(f);
+				fileCollection.Add(f);
 			}
 		}
 
