@@ -290,7 +290,7 @@ namespace HelpLibrary
                     trimmedParts.Add(part);
                 }
             }
-            return (string[])trimmedParts.ToArray(path.GetType());
+            return (string[])trimmedParts.ToArray(typeof(string));
         }
 
         private void RecurseStorage(IEnumStatStg ppenum, IStorage stg, string path, ArrayList helpFiles)
