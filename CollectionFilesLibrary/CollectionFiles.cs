@@ -221,8 +221,6 @@ namespace CollectionFilesLibrary
     /// </summary>
     public static void CreateWizardFile(WizardFileProperties wizProps)
     {
-      ArrayList ss = wizProps.SourceFiles;
-
       Stream wizFile = new FileStream(wizProps.FullPath, FileMode.Create);
       XmlTextWriter xw = new XmlTextWriter(wizFile, Encoding.UTF8);
       xw.Formatting = Formatting.Indented;
@@ -288,7 +286,7 @@ namespace CollectionFilesLibrary
       xw.WriteStartElement("SourceFiles");
 
       // SourceFile element(s)
-      foreach (string f in ss)
+      foreach (string f in wizProps.SourceFiles)
       {
         // Only the file name is kept; source directories are dropped.
         string name = Path.GetFileName(f);
