@@ -184,10 +184,10 @@ namespace DeploymentLibrary
 			// Add remaining merge modules.
 			foreach (string mm in registrationMergeModules)
 			{
-				VsdModuleClass tmp = new VsdModuleClass();
-				tmp.SourcePath = mm;
+				VsdModuleClass module = new VsdModuleClass();
+				module.SourcePath = mm;
 
-				plugin.Items.Add(tmp);
+				plugin.Items.Add(module);
 			}
 		}
 
@@ -269,19 +269,19 @@ namespace DeploymentLibrary
 
 			for (int i = 0; i < mergeFiles.Length; i++)
 			{
-				VsdModuleClass tmp = new VsdModuleClass();
-				tmp.SourcePath = mergeFiles[i];
+				VsdModuleClass module = new VsdModuleClass();
+				module.SourcePath = mergeFiles[i];
 
-				collection.Add(tmp);
+				collection.Add(module);
 			}
 
 			// Add registration tables merge module (only needed in installer project).
 			if (projectType == ProjectType.Installer)
 			{
-				VsdModuleClass tmp = new VsdModuleClass();
-				tmp.SourcePath = Registration.GetHelpRegistrationTables();
+				VsdModuleClass module = new VsdModuleClass();
+				module.SourcePath = Registration.GetHelpRegistrationTables();
 
-				collection.Add(tmp);
+				collection.Add(module);
 			}
 		}
 
