@@ -198,7 +198,7 @@ namespace HelpLibrary
             byte[] b;
 
             // open the HxT stream     filename
-            storage.OpenStream(fileStatStg.pwcsName, new IntPtr(0), 0, 0, out fileStream);
+            storage.OpenStream(fileStatStg.pwcsName, new IntPtr(0), STGM.READ, 0, out fileStream);
             // The buffer is sized from the stat size, so a single Read is expected to fill it.
             b = new byte[fileStatStg.cbSize];
             fixed (byte* c = b)
@@ -242,7 +242,7 @@ namespace HelpLibrary
             bool testedForMatch = false;
 
             // open the specified HTML stream
-            storage.OpenStream(htmlFile, new IntPtr(0), 0, 0, out fileStream);
+            storage.OpenStream(htmlFile, new IntPtr(0), STGM.READ, 0, out fileStream);
             // The stream is read in 400-byte chunks and stops as soon as a title is found, so only
             // the head of a large page is read.
             b = new byte[400];
